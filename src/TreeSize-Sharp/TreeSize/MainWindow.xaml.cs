@@ -471,7 +471,7 @@ public partial class MainWindow : Window
 			var folderIcon = ShellInfo.ForFolder().Icon; // alle Unterordner teilen sich dasselbe Icon
 			foreach (var (Name, Path) in folders)
 			{
-				var item = new MenuItem { Header = Name, Icon = target.Length == 0 ? ShellInfo.ForPath(Path).Icon : folderIcon };
+				var item = new MenuItem { Header = Name, Icon = new Image { Source = target.Length == 0 ? ShellInfo.ForPath(Path).Icon : folderIcon, Width = 16, Height = 16 } };
 				if (_current.StartsWith(Path, StringComparison.OrdinalIgnoreCase))
 					item.FontWeight = FontWeights.SemiBold; // markiert den Zweig, in dem wir uns gerade befinden
 				item.Click += (_, _) => Navigate(Path);
@@ -827,6 +827,20 @@ public partial class MainWindow : Window
 	{
 		try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
 		catch (Exception exception) { Warn($"\"{Path.GetFileName(path)}\" konnte nicht geöffnet werden: {exception.Message}"); }
+	}
+
+	/// <summary>Sucht im visuellen Baum aufwärts das erste Element vom Typ <typeparamref name="T"/>.</summary>
+	private static T? FindParent<T>(DependencyObject child) where T : DependencyObject
+	{
+		for (var current = child; current != null; )
+		{
+			if (current is T match) return match;
+			// Textteile (Run) hängen nur im logischen Baum
+			current = current is System.Windows.Media.Visual
+				? System.Windows.Media.VisualTreeHelper.GetParent(current)
+				: LogicalTreeHelper.GetParent(current);
+		}
+		return null;
 	}
 
 	private static bool PathsEqual(string a, string b) =>
