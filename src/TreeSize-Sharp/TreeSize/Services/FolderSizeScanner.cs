@@ -30,6 +30,7 @@ public static class FolderSizeScanner
 			ReturnSpecialDirectories = false,
 			AttributesToSkip = FileAttributes.None
 		};
+
 		long bytes = 0;
 		var clock = Stopwatch.StartNew();
 		try
