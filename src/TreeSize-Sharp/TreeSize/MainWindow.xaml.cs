@@ -347,10 +347,10 @@ public partial class MainWindow : Window
 			{
 				var result = await Task.Run(() => FolderSizeScanner.Scan(folder.FullPath, ct, partial =>
 				{
-					// Zwischenergebnis noch während der Messung zeigen
+					// Zwischenergebnis noch während der Messung zeigen, nie nach dem Endergebnis
 					_ = Dispatcher.InvokeAsync(() =>
 					{
-						if (!ct.IsCancellationRequested) folder.Size = partial;
+						if (!ct.IsCancellationRequested && folder.IsCalculating) folder.Size = partial;
 					}, System.Windows.Threading.DispatcherPriority.Background);
 				}), ct);
 
