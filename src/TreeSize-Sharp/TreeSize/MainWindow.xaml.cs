@@ -787,15 +787,15 @@ public partial class MainWindow : Window
 		}
 
 		int folders = 0, files = 0;
-		long total2 = 0;
+		long totalBytes = 0;
 		foreach (var entry in _items)
 		{
 			if (entry.Kind == EntryKind.Folder) folders++; else files++;
-			total2 += entry.Size ?? 0;
+			totalBytes += entry.Size ?? 0;
 		}
 
 		var left = $"{folders} Ordner, {files} {(files == 1 ? "Datei" : "Dateien")}";
-		if (total2 > 0) left += $" · {SizeFormatter.Format(total2)}";
+		if (totalBytes > 0) left += $" · {SizeFormatter.Format(totalBytes)}";
 		if (_openScans > 0) left += " (Zwischenstand)";
 		StatusLeft.Text = left;
 
