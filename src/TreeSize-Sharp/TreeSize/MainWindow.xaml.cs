@@ -469,12 +469,12 @@ public partial class MainWindow : Window
 		else
 		{
 			var folderIcon = ShellInfo.ForFolder().Icon; // alle Unterordner teilen sich dasselbe Icon
-			foreach (var (Name, Path) in folders)
+			foreach (var (name, path) in folders)
 			{
-				var item = new MenuItem { Header = Name, Icon = new Image { Source = target.Length == 0 ? ShellInfo.ForPath(Path).Icon : folderIcon, Width = 16, Height = 16 } };
-				if (_current.StartsWith(Path, StringComparison.OrdinalIgnoreCase))
+				var item = new MenuItem { Header = name, Icon = new Image { Source = target.Length == 0 ? ShellInfo.ForPath(path).Icon : folderIcon, Width = 16, Height = 16 } };
+				if (_current.StartsWith(path, StringComparison.OrdinalIgnoreCase))
 					item.FontWeight = FontWeights.SemiBold; // markiert den Zweig, in dem wir uns gerade befinden
-				item.Click += (_, _) => Navigate(Path);
+				item.Click += (_, _) => Navigate(path);
 				menu.Items.Add(item);
 			}
 		}
